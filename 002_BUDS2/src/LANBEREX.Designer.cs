@@ -1,0 +1,379 @@
+using Ixxat.Vci3;
+using Ixxat.Vci3.Bal;
+using Ixxat.Vci3.Bal.Can;
+using Microsoft.VisualBasic;
+using Microsoft.VisualBasic.CompilerServices;
+using System;
+using System.Collections;
+using System.ComponentModel;
+using System.ComponentModel.Design;
+using System.Threading;
+using System.Windows.Forms;
+
+namespace BUDS2
+{
+	[DesignerGenerated]
+	public class LANBEREX : Component
+	{
+		private static IVciDevice mDevice;
+		private static ICanControl mCanCtl;
+		private static ICanChannel mCanChn;
+		private static ICanMessageWriter mWriter;
+		private static ICanMessageReader mReader;
+		private static Thread rxThread;
+		private static long mMustQuit;
+		private static AutoResetEvent mRxEvent;
+		private int mSocket;
+		private uint mFilter;
+		private uint mMask;
+		private CanBitrate mBitRate;
+		private bool mState;
+		private uint mReceiver;
+		private bool mInData;
+		private CanMessage mMessage;
+
+		public delegate void MsgCANEventHandler(CanMessage Message);
+
+		public event MsgCANEventHandler MsgCAN;
+
+		public LANBEREX()
+		{
+			mSocket = 0;
+			mFilter = 0u;
+			mMask = 0u;
+			mBitRate = CanBitrate.Cia250KBit;
+		}
+
+		private bool SelectDevice()
+		{
+			IVciDeviceManager vciDeviceManager = null;
+			IVciDeviceList vciDeviceList = null;
+			IEnumerator enumerator = null;
+			bool result;
+			try
+			{
+				vciDeviceManager = VciServer.GetDeviceManager();
+				vciDeviceList = vciDeviceManager.GetDeviceList();
+				IEnumerator enumerator2 = (enumerator = ((IEnumerable)vciDeviceList).GetEnumerator());
+				enumerator2.MoveNext();
+				object current = enumerator2.Current;
+				mDevice = (IVciDevice)current;
+			}
+			catch (Exception ex)
+			{
+				ProjectData.SetProjectError(ex);
+				result = true;
+				ProjectData.ClearProjectError();
+				return result;
+			}
+			finally
+			{
+				DisposeVciObject(vciDeviceManager);
+				DisposeVciObject(vciDeviceList);
+				DisposeVciObject(enumerator);
+			}
+			result = false;
+			return result;
+		}
+
+		private bool InitSocket()
+		{
+			IBalObject balObject = null;
+			bool result;
+			try
+			{
+				balObject = mDevice.OpenBusAccessLayer();
+				mCanChn = (ICanChannel)balObject.OpenSocket(checked((byte)mSocket), typeof(ICanChannel));
+				mCanChn.Initialize(1024, 128, false);
+				mReader = mCanChn.GetMessageReader();
+				mReader.Threshold = 1;
+				mRxEvent = new AutoResetEvent(false);
+				mReader.AssignEvent(mRxEvent);
+				mWriter = mCanChn.GetMessageWriter();
+				mWriter.Threshold = 1;
+				mCanChn.Activate();
+				mCanCtl = (ICanControl)balObject.OpenSocket(checked((byte)mSocket), typeof(ICanControl));
+				mCanCtl.InitLine(CanOperatingModes.Standard, mBitRate);
+				mCanCtl.SetAccFilter(CanFilter.Std, mFilter, mMask);
+				mCanCtl.StartLine();
+			}
+			catch (Exception ex)
+			{
+				ProjectData.SetProjectError(ex);
+				result = true;
+				ProjectData.ClearProjectError();
+				return result;
+			}
+			finally
+			{
+				DisposeVciObject(balObject);
+			}
+			result = false;
+			return result;
+		}
+
+		public static void Write(CanMessage CanMsg)
+		{
+			try
+			{
+				mWriter.SendMessage(CanMsg);
+			}
+			catch (Exception ex)
+			{
+				ProjectData.SetProjectError(ex);
+				Console.Write("\nerror");
+				ProjectData.ClearProjectError();
+			}
+		}
+
+		public void ReceiveThreadFunc()
+		{
+			CanMessage canMsg = default(CanMessage);
+			bool flag;
+			do
+			{
+				bool flag2 = mRxEvent.WaitOne(20, false) && mReader.ReadMessage(out canMsg);
+				flag = flag2;
+				if (flag)
+				{
+					CanMsgFrameType frameType = canMsg.FrameType;
+					if (frameType != CanMsgFrameType.Data)
+					{
+						if (frameType == CanMsgFrameType.Info)
+						{
+							switch (checked((int)(canMsg.get_Data(0) - 1)))
+							{
+							case 0:
+								Console.Write("\nCAN started...");
+								break;
+							case 1:
+								Console.Write("\nCAN stopped...");
+								break;
+							case 2:
+								Console.Write("\nCAN reseted...");
+								break;
+							}
+						}
+						else if (frameType == CanMsgFrameType.Error)
+						{
+							switch (checked((int)(canMsg.get_Data(0) - 1)))
+							{
+							case 0:
+								Console.Write("\nstuff error...");
+								break;
+							case 1:
+								Console.Write("\nform error...");
+								break;
+							case 2:
+								Console.Write("\nacknowledgment error...");
+								break;
+							case 3:
+								Console.Write("\nbit error...");
+								break;
+							case 4:
+								break;
+							case 5:
+								Console.Write("\nCRC error...");
+								break;
+							case 6:
+								Console.Write("\nother error...");
+								break;
+							}
+						}
+					}
+					else if (!canMsg.RemoteTransmissionRequest && canMsg.Identifier == mReceiver)
+					{
+						mMessage = canMsg;
+						mInData = true;
+						Application.DoEvents();
+						Thread.Sleep(20);
+					}
+				}
+			}
+			while (Interlocked.Read(ref mMustQuit) == 0L);
+		}
+
+		public void Open()
+		{
+			bool flag = SelectDevice();
+			if (flag)
+			{
+				throw new ApplicationException("No Find Device");
+			}
+			InitSocket();
+			mState = true;
+			rxThread = new Thread(new ThreadStart(ReceiveThreadFunc));
+			rxThread.Start();
+		}
+
+		public void Close()
+		{
+			mState = false;
+			Interlocked.Exchange(ref mMustQuit, 1L);
+			rxThread.Join();
+			FinalizeApp();
+		}
+
+		public void Restart()
+		{
+			mState = false;
+			try
+			{
+				mCanCtl.StopLine();
+			}
+			catch (Exception ex)
+			{
+				ProjectData.SetProjectError(ex);
+				ProjectData.ClearProjectError();
+				return;
+			}
+			mCanCtl.InitLine(CanOperatingModes.Standard, mBitRate);
+			mCanCtl.SetAccFilter(CanFilter.Std, mFilter, mMask);
+			mCanCtl.StartLine();
+			mState = true;
+		}
+
+		private static void FinalizeApp()
+		{
+			DisposeVciObject(mReader);
+			DisposeVciObject(mWriter);
+			DisposeVciObject(mCanChn);
+			DisposeVciObject(mCanCtl);
+			DisposeVciObject(mDevice);
+		}
+
+		private static void DisposeVciObject(object obj)
+		{
+			bool flag;
+			if (obj != null)
+			{
+				IDisposable disposable = obj as IDisposable;
+				flag = disposable == null;
+			}
+			else
+			{
+				flag = true;
+			}
+			bool flag2 = flag;
+			if (!flag2)
+			{
+				IDisposable disposable = obj as IDisposable;
+				disposable.Dispose();
+				obj = null;
+			}
+		}
+
+		public int Socket
+		{
+			get
+			{
+				return mSocket;
+			}
+			set
+			{
+				mSocket = value;
+			}
+		}
+
+		public uint Filter
+		{
+			get
+			{
+				return mFilter;
+			}
+			set
+			{
+				mFilter = value;
+			}
+		}
+
+		public uint Mask
+		{
+			get
+			{
+				return mMask;
+			}
+			set
+			{
+				mMask = value;
+			}
+		}
+
+		public CanBitrate BitRate
+		{
+			get
+			{
+				return mBitRate;
+			}
+			set
+			{
+				mBitRate = value;
+			}
+		}
+
+		public bool State
+		{
+			get
+			{
+				return mState;
+			}
+		}
+
+		public string Serial
+		{
+			get
+			{
+				string result;
+				bool flag = Operators.CompareString(((object)mDevice.UniqueHardwareId).GetType().ToString(), "System.String", false) == 0;
+				if (flag)
+				{
+					result = Conversions.ToString((object)mDevice.UniqueHardwareId);
+				}
+				else
+				{
+					result = "";
+					object hardwareId = mDevice.UniqueHardwareId;
+					byte[] array = ((hardwareId != null) ? ((Guid)hardwareId) : default(Guid)).ToByteArray();
+					long num = 0L;
+					do
+					{
+						result = result + Conversions.ToString(Strings.Chr((int)array[checked((int)num)]));
+						num = checked(num + 1L);
+					}
+					while (num <= 8L);
+				}
+				return result;
+			}
+		}
+
+		public uint Receiver
+		{
+			get
+			{
+				return mReceiver;
+			}
+			set
+			{
+				mReceiver = value;
+			}
+		}
+
+		public bool InData
+		{
+			get
+			{
+				bool result = mInData;
+				mInData = false;
+				return result;
+			}
+		}
+
+		public CanMessage Message
+		{
+			get
+			{
+				return mMessage;
+			}
+		}
+	}
+}
