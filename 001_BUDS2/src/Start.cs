@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Specialized;
+using System.Configuration;
 using System.Diagnostics;
 using System.IO;
 using System.Management;
@@ -45,9 +46,9 @@ namespace BUDS2
         {
             InitializeComponent();
             arguments = args;
-            data_server_url = "https://updates.example/app/buds2data";
-            license_server_url = "https://updates.example/app/buds2server";
-            download_url = "https://updates.example/download/BUDS2/BUDS2_Setup.exe";
+            data_server_url = ConfigurationManager.AppSettings["data_server_url"];
+            license_server_url = ConfigurationManager.AppSettings["license_server_url"];
+            download_url = ConfigurationManager.AppSettings["download_url"];
             lbl_text.Text = "";
         }
 
@@ -441,10 +442,10 @@ namespace BUDS2
             {
                 LogWrite("Start Update");
 
-                string DownloadPath = @"C:\BUDS2 Workspace\";
+                string DownloadPath = ConfigurationManager.AppSettings["download_path"];
                 if (!Directory.Exists(DownloadPath))
                 {
-                    Directory.CreateDirectory(@"C:\BUDS2 Workspace\");
+                    Directory.CreateDirectory(DownloadPath);
                 }
 
                 progress_download.Visible = true;
