@@ -193,10 +193,16 @@ namespace Ixxat.Vci3.Bal.Can
                     return;
                 }
                 Received.Enqueue(message);
-                if (Received.Count >= Threshold && Event != null)
-                {
-                    Event.Set();
-                }
+                Signal();
+            }
+        }
+
+        // The reader's event is signalled while the channel holds at least Threshold frames
+        public void Signal()
+        {
+            if (Received.Count >= Threshold && Event != null)
+            {
+                Event.Set();
             }
         }
 
@@ -283,10 +289,7 @@ namespace Ixxat.Vci3.Bal.Can
                     return false;
                 }
                 message = line.Received.Dequeue();
-                if (line.Received.Count >= line.Threshold)
-                {
-                    line.Event.Set();
-                }
+                line.Signal();
                 return true;
             }
         }
