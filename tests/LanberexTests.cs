@@ -7,7 +7,7 @@ using Xunit;
 
 namespace BUDS2
 {
-    // LANBEREX keeps static state that Close never resets, so one test opens it, once
+    // LANBEREX keeps its adapter in static fields, so the tests open it one at a time
     public class LanberexTests
     {
         static string Output(Action action, Func<string, bool> until)
@@ -44,8 +44,26 @@ namespace BUDS2
             Assert.Equal("\nerror", Output(() => LANBEREX.Write(Frame(0x123, 1)), output => true));
         }
 
+        static void AwaitFrame(LANBEREX can)
+        {
+            Stopwatch clock = Stopwatch.StartNew();
+            while (!can.InData)
+            {
+                Assert.True(clock.Elapsed.TotalSeconds < 10, "no frame received");
+                Thread.Sleep(10);
+            }
+        }
+
         [Fact]
-        public void OpenReceiveRestartClose()
+        public void OpenFailsOnASocketTheAdapterLacks()
+        {
+            LANBEREX can = new LANBEREX { Socket = 1 };
+            Assert.Throws<ApplicationException>(can.Open);
+            Assert.False(can.State);
+        }
+
+        [Fact]
+        public void OpenReceiveRestartCloseAndOpenAgain()
         {
             LANBEREX can = new LANBEREX();
             Assert.Contains("CAN started...", Output(can.Open, output => output.Contains("CAN started...")));
@@ -57,12 +75,7 @@ namespace BUDS2
             Thread.Sleep(200);
             Assert.False(can.InData);
             LANBEREX.Write(Frame(0x123, 2));
-            Stopwatch clock = Stopwatch.StartNew();
-            while (!can.InData)
-            {
-                Assert.True(clock.Elapsed.TotalSeconds < 10, "no frame received");
-                Thread.Sleep(10);
-            }
+            AwaitFrame(can);
             Assert.Equal(0x123u, can.Message.Identifier);
             Assert.Equal(2, can.Message.get_Data(0));
             Assert.False(can.InData);
@@ -73,6 +86,12 @@ namespace BUDS2
 
             can.Close();
             Assert.False(can.State);
+
+            can.Open();
+            LANBEREX.Write(Frame(0x123, 3));
+            AwaitFrame(can);
+            Assert.Equal(3, can.Message.get_Data(0));
+            can.Close();
         }
     }
 }

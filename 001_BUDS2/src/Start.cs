@@ -92,9 +92,10 @@ namespace BUDS2
             try
             {
                 int current_build_number = 0;
-                StreamReader sr = new StreamReader(Path.GetDirectoryName(Application.ExecutablePath) + "\\build.txt");
-                current_build_number = int.Parse(sr.ReadLine());
-                sr.Close();
+                using (StreamReader sr = new StreamReader(Path.GetDirectoryName(Application.ExecutablePath) + "\\build.txt"))
+                {
+                    current_build_number = int.Parse(sr.ReadLine());
+                }
                 PostData.Add("currentbuild", current_build_number.ToString());
             }
             catch (Exception ex)
@@ -171,7 +172,6 @@ namespace BUDS2
                         LogWrite("Error (Exception): " + ex.Message);
                     }
                 }
-                webClient.Dispose();
             }
             catch (WebException ex)
             {
@@ -180,6 +180,10 @@ namespace BUDS2
             catch (Exception ex)
             {
                 LogWrite("Error (Exception): " + ex.Message);
+            }
+            finally
+            {
+                webClient.Dispose();
             }
             LogWrite("----------------");
 
@@ -190,16 +194,16 @@ namespace BUDS2
                 {
                     if (arguments[0].ToString() == "Launcher")
                     {
-                        check_update_launcher();
+                        await check_update_launcher();
                     }
                     else
                     {
-                        check_update();
+                        await check_update();
                     }
                 }
                 else
                 {
-                    check_update();
+                    await check_update();
                 }
             }
             catch (Exception ex)
@@ -244,9 +248,10 @@ namespace BUDS2
                                 // Reading Build Number
                                 try
                                 {
-                                    StreamReader sr = new StreamReader(Path.GetDirectoryName(Application.ExecutablePath) + "\\build.txt");
-                                    current_build_number = int.Parse(sr.ReadLine());
-                                    sr.Close();
+                                    using (StreamReader sr = new StreamReader(Path.GetDirectoryName(Application.ExecutablePath) + "\\build.txt"))
+                                    {
+                                        current_build_number = int.Parse(sr.ReadLine());
+                                    }
                                 }
                                 catch (Exception ex)
                                 {
@@ -267,6 +272,7 @@ namespace BUDS2
                                             LogWrite("User accept update");
                                             update_control = true;
                                             await update();
+                                            Application.Exit();
                                         }
                                         else
                                         {
@@ -298,7 +304,6 @@ namespace BUDS2
                         LogWrite("Error (Exception): " + ex.Message);
                     }
                 }
-                webClient.Dispose();
             }
             catch (WebException ex)
             {
@@ -307,6 +312,10 @@ namespace BUDS2
             catch (Exception ex)
             {
                 LogWrite("Error (Exception): " + ex.Message);
+            }
+            finally
+            {
+                webClient.Dispose();
             }
 
             if (!update_control)
@@ -367,9 +376,10 @@ namespace BUDS2
                                 // Reading Build Number
                                 try
                                 {
-                                    StreamReader sr = new StreamReader(Path.GetDirectoryName(Application.ExecutablePath) + "\\build.txt");
-                                    current_build_number = int.Parse(sr.ReadLine());
-                                    sr.Close();
+                                    using (StreamReader sr = new StreamReader(Path.GetDirectoryName(Application.ExecutablePath) + "\\build.txt"))
+                                    {
+                                        current_build_number = int.Parse(sr.ReadLine());
+                                    }
                                 }
                                 catch (Exception ex)
                                 {
@@ -424,12 +434,19 @@ namespace BUDS2
                     {
                         LogWrite("Error (NotSupportedException): " + ex.Message);
                     }
+                    catch (Exception ex)
+                    {
+                        LogWrite("Error (Exception): " + ex.Message);
+                    }
                 }
-                webClient.Dispose();
             }
             catch (WebException ex)
             {
                 LogWrite("Error (WebException): " + ex.Message);
+            }
+            finally
+            {
+                webClient.Dispose();
             }
 
             LogWrite("----------------");

@@ -100,6 +100,7 @@ namespace BUDS2
 			catch (Exception ex)
 			{
 				ProjectData.SetProjectError(ex);
+				FinalizeApp();
 				result = true;
 				ProjectData.ClearProjectError();
 				return result;
@@ -116,7 +117,10 @@ namespace BUDS2
 		{
 			try
 			{
-				mWriter.SendMessage(CanMsg);
+				if (!mWriter.SendMessage(CanMsg))
+				{
+					Console.Write("\nerror");
+				}
 			}
 			catch (Exception ex)
 			{
@@ -183,8 +187,11 @@ namespace BUDS2
 					}
 					else if (!canMsg.RemoteTransmissionRequest && canMsg.Identifier == mReceiver)
 					{
-						mMessage = canMsg;
-						mInData = true;
+						lock (this)
+						{
+							mMessage = canMsg;
+							mInData = true;
+						}
 						Application.DoEvents();
 						Thread.Sleep(20);
 					}
@@ -200,8 +207,13 @@ namespace BUDS2
 			{
 				throw new ApplicationException("No Find Device");
 			}
-			InitSocket();
+			flag = InitSocket();
+			if (flag)
+			{
+				throw new ApplicationException("No Init Socket");
+			}
 			mState = true;
+			Interlocked.Exchange(ref mMustQuit, 0L);
 			rxThread = new Thread(new ThreadStart(ReceiveThreadFunc));
 			rxThread.Start();
 		}
@@ -210,7 +222,10 @@ namespace BUDS2
 		{
 			mState = false;
 			Interlocked.Exchange(ref mMustQuit, 1L);
-			rxThread.Join();
+			if (rxThread != null)
+			{
+				rxThread.Join();
+			}
 			FinalizeApp();
 		}
 
@@ -362,9 +377,12 @@ namespace BUDS2
 		{
 			get
 			{
-				bool result = mInData;
-				mInData = false;
-				return result;
+				lock (this)
+				{
+					bool result = mInData;
+					mInData = false;
+					return result;
+				}
 			}
 		}
 

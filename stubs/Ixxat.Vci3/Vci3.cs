@@ -68,8 +68,13 @@ namespace Ixxat.Vci3
             return this;
         }
 
+        // The adapter's one CAN line is on port 0
         public object OpenSocket(byte portNo, Type socketType)
         {
+            if (portNo != 0)
+            {
+                throw new ArgumentOutOfRangeException(nameof(portNo));
+            }
             return new CanSocket(line);
         }
 
