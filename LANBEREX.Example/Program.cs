@@ -9,8 +9,8 @@ namespace BUDS2
         static void Main()
         {
             CanMessage frame = new CanMessage { Identifier = 0x123, DataLength = 2 };
-            frame.set_Data(0, 0xCA);
-            frame.set_Data(1, 0xFE);
+            frame[0] = 0xCA;
+            frame[1] = 0xFE;
             LANBEREX.Write(frame);
 
             LANBEREX can = new LANBEREX();
@@ -22,7 +22,7 @@ namespace BUDS2
                 Thread.Sleep(10);
             }
             CanMessage received = can.Message;
-            Console.Write("\nreceived {0:X3}: {1:X2} {2:X2}", received.Identifier, received.get_Data(0), received.get_Data(1));
+            Console.Write("\nreceived {0:X3}: {1:X2} {2:X2}", received.Identifier, received[0], received[1]);
             Console.Write("\nserial " + can.Serial);
             can.Restart();
             // Let the receive thread print the info frames of the restart

@@ -6,7 +6,6 @@ using Microsoft.VisualBasic.CompilerServices;
 using System;
 using System.Collections;
 using System.ComponentModel;
-using System.ComponentModel.Design;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -49,22 +48,17 @@ namespace BUDS2
 			IVciDeviceManager vciDeviceManager = null;
 			IVciDeviceList vciDeviceList = null;
 			IEnumerator enumerator = null;
-			bool result;
 			try
 			{
 				vciDeviceManager = VciServer.GetDeviceManager();
 				vciDeviceList = vciDeviceManager.GetDeviceList();
-				IEnumerator enumerator2 = (enumerator = ((IEnumerable)vciDeviceList).GetEnumerator());
-				enumerator2.MoveNext();
-				object current = enumerator2.Current;
-				mDevice = (IVciDevice)current;
+				enumerator = vciDeviceList.GetEnumerator();
+				enumerator.MoveNext();
+				mDevice = (IVciDevice)enumerator.Current;
 			}
-			catch (Exception ex)
+			catch (Exception)
 			{
-				ProjectData.SetProjectError(ex);
-				result = true;
-				ProjectData.ClearProjectError();
-				return result;
+				return true;
 			}
 			finally
 			{
@@ -72,14 +66,12 @@ namespace BUDS2
 				DisposeVciObject(vciDeviceList);
 				DisposeVciObject(enumerator);
 			}
-			result = false;
-			return result;
+			return false;
 		}
 
 		private bool InitSocket()
 		{
 			IBalObject balObject = null;
-			bool result;
 			try
 			{
 				balObject = mDevice.OpenBusAccessLayer();
@@ -97,20 +89,16 @@ namespace BUDS2
 				mCanCtl.SetAccFilter(CanFilter.Std, mFilter, mMask);
 				mCanCtl.StartLine();
 			}
-			catch (Exception ex)
+			catch (Exception)
 			{
-				ProjectData.SetProjectError(ex);
 				FinalizeApp();
-				result = true;
-				ProjectData.ClearProjectError();
-				return result;
+				return true;
 			}
 			finally
 			{
 				DisposeVciObject(balObject);
 			}
-			result = false;
-			return result;
+			return false;
 		}
 
 		public static void Write(CanMessage CanMsg)
@@ -122,64 +110,59 @@ namespace BUDS2
 					Console.Write("\nerror");
 				}
 			}
-			catch (Exception ex)
+			catch (Exception)
 			{
-				ProjectData.SetProjectError(ex);
 				Console.Write("\nerror");
-				ProjectData.ClearProjectError();
 			}
 		}
 
 		public void ReceiveThreadFunc()
 		{
 			CanMessage canMsg = default(CanMessage);
-			bool flag;
 			do
 			{
-				bool flag2 = mRxEvent.WaitOne(20, false) && mReader.ReadMessage(out canMsg);
-				flag = flag2;
-				if (flag)
+				if (mRxEvent.WaitOne(20, false) && mReader.ReadMessage(out canMsg))
 				{
 					CanMsgFrameType frameType = canMsg.FrameType;
 					if (frameType != CanMsgFrameType.Data)
 					{
 						if (frameType == CanMsgFrameType.Info)
 						{
-							switch (checked((int)(canMsg.get_Data(0) - 1)))
+							switch (canMsg[0])
 							{
-							case 0:
+							case 1:
 								Console.Write("\nCAN started...");
 								break;
-							case 1:
+							case 2:
 								Console.Write("\nCAN stopped...");
 								break;
-							case 2:
+							case 3:
 								Console.Write("\nCAN reseted...");
 								break;
 							}
 						}
 						else if (frameType == CanMsgFrameType.Error)
 						{
-							switch (checked((int)(canMsg.get_Data(0) - 1)))
+							switch (canMsg[0])
 							{
-							case 0:
+							case 1:
 								Console.Write("\nstuff error...");
 								break;
-							case 1:
+							case 2:
 								Console.Write("\nform error...");
 								break;
-							case 2:
+							case 3:
 								Console.Write("\nacknowledgment error...");
 								break;
-							case 3:
+							case 4:
 								Console.Write("\nbit error...");
 								break;
-							case 4:
-								break;
 							case 5:
-								Console.Write("\nCRC error...");
 								break;
 							case 6:
+								Console.Write("\nCRC error...");
+								break;
+							case 7:
 								Console.Write("\nother error...");
 								break;
 							}
@@ -202,13 +185,11 @@ namespace BUDS2
 
 		public void Open()
 		{
-			bool flag = SelectDevice();
-			if (flag)
+			if (SelectDevice())
 			{
 				throw new ApplicationException("No Find Device");
 			}
-			flag = InitSocket();
-			if (flag)
+			if (InitSocket())
 			{
 				throw new ApplicationException("No Init Socket");
 			}
@@ -236,10 +217,8 @@ namespace BUDS2
 			{
 				mCanCtl.StopLine();
 			}
-			catch (Exception ex)
+			catch (Exception)
 			{
-				ProjectData.SetProjectError(ex);
-				ProjectData.ClearProjectError();
 				return;
 			}
 			mCanCtl.InitLine(CanOperatingModes.Standard, mBitRate);
@@ -259,20 +238,9 @@ namespace BUDS2
 
 		private static void DisposeVciObject(object obj)
 		{
-			bool flag;
-			if (obj != null)
+			IDisposable disposable = obj as IDisposable;
+			if (disposable != null)
 			{
-				IDisposable disposable = obj as IDisposable;
-				flag = disposable == null;
-			}
-			else
-			{
-				flag = true;
-			}
-			bool flag2 = flag;
-			if (!flag2)
-			{
-				IDisposable disposable = obj as IDisposable;
 				disposable.Dispose();
 				obj = null;
 			}
@@ -339,23 +307,19 @@ namespace BUDS2
 			get
 			{
 				string result;
-				bool flag = Operators.CompareString(((object)mDevice.UniqueHardwareId).GetType().ToString(), "System.String", false) == 0;
-				if (flag)
+				if (mDevice.UniqueHardwareId.GetType().ToString() == "System.String")
 				{
-					result = Conversions.ToString((object)mDevice.UniqueHardwareId);
+					result = (string)mDevice.UniqueHardwareId;
 				}
 				else
 				{
 					result = "";
 					object hardwareId = mDevice.UniqueHardwareId;
-					byte[] array = ((hardwareId != null) ? ((Guid)hardwareId) : default(Guid)).ToByteArray();
-					long num = 0L;
-					do
+					byte[] bytes = ((hardwareId != null) ? ((Guid)hardwareId) : default(Guid)).ToByteArray();
+					for (int i = 0; i <= 8; i++)
 					{
-						result = result + Conversions.ToString(Strings.Chr((int)array[checked((int)num)]));
-						num = checked(num + 1L);
+						result = result + Strings.Chr(bytes[i]);
 					}
-					while (num <= 8L);
 				}
 				return result;
 			}

@@ -34,7 +34,7 @@ namespace BUDS2
         static CanMessage Frame(uint identifier, byte data)
         {
             CanMessage frame = new CanMessage { Identifier = identifier, DataLength = 1 };
-            frame.set_Data(0, data);
+            frame[0] = data;
             return frame;
         }
 
@@ -77,7 +77,7 @@ namespace BUDS2
             LANBEREX.Write(Frame(0x123, 2));
             AwaitFrame(can);
             Assert.Equal(0x123u, can.Message.Identifier);
-            Assert.Equal(2, can.Message.get_Data(0));
+            Assert.Equal(2, can.Message[0]);
             Assert.False(can.InData);
 
             string restart = Output(can.Restart, output => output.Contains("CAN started..."));
@@ -90,7 +90,7 @@ namespace BUDS2
             can.Open();
             LANBEREX.Write(Frame(0x123, 3));
             AwaitFrame(can);
-            Assert.Equal(3, can.Message.get_Data(0));
+            Assert.Equal(3, can.Message[0]);
             can.Close();
         }
     }

@@ -128,14 +128,10 @@ namespace Ixxat.Vci3.Bal.Can
 
         public byte DataLength { get; set; }
 
-        public byte get_Data(int index)
+        public byte this[int index]
         {
-            return (byte)(data >> (8 * index));
-        }
-
-        public void set_Data(int index, byte value)
-        {
-            data = data & ~(0xFFUL << (8 * index)) | (ulong)value << (8 * index);
+            get { return (byte)(data >> (8 * index)); }
+            set { data = data & ~(0xFFUL << (8 * index)) | (ulong)value << (8 * index); }
         }
     }
 
@@ -214,7 +210,7 @@ namespace Ixxat.Vci3.Bal.Can
         public void Info(byte kind)
         {
             CanMessage message = new CanMessage { FrameType = CanMsgFrameType.Info, DataLength = 1 };
-            message.set_Data(0, kind);
+            message[0] = kind;
             Receive(message);
         }
     }
