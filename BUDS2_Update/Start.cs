@@ -6,12 +6,10 @@ using System.IO;
 using System.Management;
 using System.Net;
 using System.Reflection;
-using System.Resources;
 using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using File = System.IO.File;
 
 namespace BUDS2
 {
@@ -192,7 +190,7 @@ namespace BUDS2
             {
                 if (arguments.Length > 0)
                 {
-                    if (arguments[0].ToString() == "Launcher")
+                    if (arguments[0] == "Launcher")
                     {
                         await check_update_launcher();
                     }
@@ -324,7 +322,7 @@ namespace BUDS2
                 try
                 {
                     Process BUDS2 = new Process();
-                    BUDS2.StartInfo.FileName = Path.GetDirectoryName(Application.ExecutablePath) + "\\BUDS2.exe"; ;
+                    BUDS2.StartInfo.FileName = Path.GetDirectoryName(Application.ExecutablePath) + "\\BUDS2.exe";
                     BUDS2.StartInfo.UseShellExecute = false;
                     BUDS2.StartInfo.RedirectStandardOutput = false;
                     BUDS2.StartInfo.CreateNoWindow = false;
@@ -467,11 +465,11 @@ namespace BUDS2
 
                 progress_download.Visible = true;
 
-                bool file1 = false;
+                bool downloaded = false;
                 lbl_text.Text = "Downloading update";
 
                 int retry = 0;
-                while (!file1 && retry < 4)
+                while (!downloaded && retry < 4)
                 {
                     try
                     {
@@ -482,16 +480,16 @@ namespace BUDS2
                             client.DownloadFileCompleted += (s, e) => progress_download.Value = 0;
                             await client.DownloadFileTaskAsync(download_url, DownloadPath + "\\BUDS2_Setup.download");
                         }
-                        file1 = true;
+                        downloaded = true;
                     }
                     catch (WebException)
                     {
-                        file1 = false;
+                        downloaded = false;
                     }
                 }
                 progress_download.Visible = false;
 
-                if (file1)
+                if (downloaded)
                 {
                     LogWrite("Update downloaded");
                     lbl_text.Text = "Start updating BUDS2";
@@ -508,7 +506,7 @@ namespace BUDS2
                         File.Move(DownloadPath + "\\BUDS2_Setup.download", DownloadPath + "\\BUDS2_Setup.exe");
 
                         Process BUDS2_Setup = new Process();
-                        BUDS2_Setup.StartInfo.FileName = DownloadPath + "\\BUDS2_Setup.exe"; ;
+                        BUDS2_Setup.StartInfo.FileName = DownloadPath + "\\BUDS2_Setup.exe";
                         BUDS2_Setup.StartInfo.UseShellExecute = false;
                         BUDS2_Setup.StartInfo.RedirectStandardOutput = false;
                         BUDS2_Setup.StartInfo.CreateNoWindow = false;
